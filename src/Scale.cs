@@ -804,10 +804,10 @@ namespace PelbeTec
                 try
                 {
                     ScaleCL5J obj = (ScaleCL5J)senderScale[this.typeScale];
-                    // Set before the call so success is recorded. If GetParam throws, the catch
-                    // runs with ResultCode already 0, and that 0 is carried by the exception.
+                    // The value is taken first, so a failure keeps code -10 for the exception.
+                    string value = obj.GetParam(paramNumber).ToString();
                     this.ResultCode = 0;
-                    return obj.GetParam(paramNumber).ToString();
+                    return value;
                 }
 
                 catch (Exception e)

@@ -219,9 +219,8 @@ namespace PelbeTec
         #region ClearPluAndMsg
         public void ClearPluAndMsg()
         {
-            // Departments run from 1 to 99 because the bound is exclusive, so department 100 is
-            // never cleared. The department is sent as two hex digits.
-            for (int i = 1; i < departmentCount; i++)
+            // Departments run from 1 to 100. The department is sent as two hex digits.
+            for (int i = 1; i <= departmentCount; i++)
             {
                 byte[] dataToSend;
 

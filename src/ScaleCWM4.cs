@@ -593,7 +593,7 @@ namespace PelbeTec
 		/// The shelf-life argument is normalised but not used in the output. Only the name and the
 		/// ingredients are combined.
 		/// </summary>
-		private string CreateCommonName(string stName, string stShelfLife_, string stIngred)
+		protected virtual string CreateCommonName(string stName, string stShelfLife_, string stIngred)
 		{
 			string stCommonName = "";
 			string stNameTmp = "";

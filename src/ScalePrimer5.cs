@@ -189,13 +189,34 @@ namespace PelbeTec
             uint pluTextNumber, uint pluSYmbol, uint pluExtPCS, uint pluExtOrigin, uint pluExtBar2,
             uint pluExtFixedWeight, uint pluLP16logoNumber)
         {
-            // With DynamicMemory set, this call sends nothing and does not wait for a reply.
+            // With DynamicMemory set, the text is split into parts of 450, 600, 600 and 450
+            // characters. Part 1 and then each non-empty part go out, each acknowledged in turn.
             if (!DynamicMemory)
             {
                 SendPLUCL5J(pluDept, pluNumber, pluType, pluName1, pluName2, pluStrLogo, pluGroupCode, pluItemCode,
                 pluFixedPrice, pluPrice, pluWeightTare, pluDatePack, pluTimePack,
                 pluDateLife, pluTimeLife, pluNumberMsg, pluTextMessage, pluNumberLabel, pluNumberBarcode, pluDateCreate,
                 pluTextNumber, pluSYmbol, pluExtPCS, pluExtOrigin, pluExtBar2, pluExtFixedWeight);
+            }
+            else
+            {
+                Func<int, int, string> part = (start, size) => (start < pluTextMessage.Length) ?
+                    pluTextMessage.Substring(start, Math.Min(size, pluTextMessage.Length - start)) : "";
+                byte[][] packets = new byte[4][];
+                CreatePluDataCL5J_Dynamic(pluDept, pluNumber, pluType, pluName1, pluName2, pluStrLogo, pluGroupCode, pluItemCode,
+                pluFixedPrice, pluPrice, pluWeightTare, pluDatePack, pluTimePack, pluDateLife, pluTimeLife, pluNumberMsg,
+                part(0, sizeDirectMessageDynamicPart1), part(sizeDirectMessageDynamicPart1, sizeDirectMessageDynamicPart2),
+                part(1050, sizeDirectMessageDynamicPart3), part(1650, sizeDirectMessageDynamicPart4),
+                pluNumberLabel, pluNumberBarcode, pluDateCreate, pluTextNumber, pluSYmbol, pluExtPCS, pluExtOrigin, pluExtBar2,
+                pluExtFixedWeight, out packets[0], out packets[1], out packets[2], out packets[3]);
+                for (int i = 0; i < packets.Length; i++)
+                {
+                    if (i == 0 || packets[i].Length > 0)
+                    {
+                        stream.Write(packets[i], 0, packets[i].Length);
+                        CheckResult("Send PLU Dynamic part" + (i + 1));
+                    }
+                }
             }
         }
 
