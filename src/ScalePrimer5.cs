@@ -211,7 +211,7 @@ namespace PelbeTec
                 pluExtFixedWeight, out packets[0], out packets[1], out packets[2], out packets[3]);
                 for (int i = 0; i < packets.Length; i++)
                 {
-                    if (i == 0 || packets[i].Length > 0)
+                    if (packets[i].Length > 0)
                     {
                         stream.Write(packets[i], 0, packets[i].Length);
                         CheckResult("Send PLU Dynamic part" + (i + 1));

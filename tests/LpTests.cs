@@ -1,4 +1,3 @@
-using System.Linq;
 using Xunit;
 
 namespace PelbeTec.Tests
@@ -28,7 +27,7 @@ namespace PelbeTec.Tests
             // Names are cut to 28 characters.
             Assert.Equal("0x80 PLU plu=7 price=1999 item=42 msg=3 life=5 tare=10 group=2 name1=Молоко "
                          + "name2=Домик в деревне, пастеризова logo=4 logoText=Logo", Line(lp, "0x80"));
-            Assert.Equal(1, lp.Lines.Count(l => l.StartsWith("0x84")));
+            Assert.Single(Lines(lp, "0x84"));
         }
 
         [Fact]

@@ -442,29 +442,22 @@ namespace PelbeTec.Stubs
             for (int i = 2; i < header.Length; i++)
                 sum += header[i];
 
+            // Other frames end where their length says, and there the trailer must hold.
+            bool scan = cmd == 'W' && (letter == 'L' || letter == 'l');
             List<byte> rest = new List<byte>();
             List<byte> sums = new List<byte>();
-            if (cmd == 'W' && (letter == 'L' || letter == 'l'))
+            while (true)
             {
-                while (true)
+                sums.Add(sum);
+                byte b = (byte)ReadByteOrThrow(input);
+                rest.Add(b);
+                sum += b;
+                int n = rest.Count;
+                bool trailer = n >= 3 && rest[n - 1] == 0x0D && rest[n - 3] == ':' && rest[n - 2] == sums[n - 2];
+                if (scan ? trailer && n - 3 <= length : n == length + 3)
                 {
-                    sums.Add(sum);
-                    byte b = (byte)ReadByteOrThrow(input);
-                    rest.Add(b);
-                    sum += b;
-                    int n = rest.Count;
-                    if (n >= 3 && n - 3 <= length && rest[n - 1] == 0x0D && rest[n - 3] == ':' && rest[n - 2] == sums[n - 2])
+                    if (trailer)
                         break;
-                }
-            }
-            else
-            {
-                rest.AddRange(ReadExactly(input, length + 3));
-                byte expected = sum;
-                for (int i = 0; i <= length; i++)
-                    expected += rest[i];
-                if (rest[length] != ':' || rest[length + 2] != 0x0D || rest[length + 1] != expected)
-                {
                     Print(cmd + "" + letter + " bad frame trailer");
                     return ReplyCLJ('N', letter, 'E');
                 }
