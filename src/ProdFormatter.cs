@@ -377,7 +377,8 @@ namespace PelbeTec
                             break;
                     }
 
-                    iLocFontSize = iF14x07Symb;         // кол-во символов в строке при печати 14x7
+                    // The second font's configured width: 20x10 or 14x07.
+                    iLocFontSize = (ch20x10 == (char)FontSize.fs20x10) ? iF20x10Symb : iF14x07Symb;
                 }
                 else
                 {
@@ -389,13 +390,16 @@ namespace PelbeTec
                     iLocFontSize = iF14x07Symb;     
                 }
 
-                // The first two chars are cut off even when no 0x0d was found, so a name without
-                // font codes loses its first two letters.
-                stLine = stLine.Substring(2);   // отбрасываем первые два символа (символы шрифтов)
-                // This shifts the break index to match the cut string; with no break iSpaceBeg
-                // goes from 0 to -2, so the iSpaceBeg == 0 and > 0 tests both treat it as no
-                // break.
-                iSpaceBeg = iSpaceBeg - 2;
+                // The first two chars are cut off when they are font codes: always with a break,
+                // and without one when the name starts with a control char.
+                if (blOk || stLine[0] < ' ')
+                {
+                    stLine = stLine.Substring(2);   // отбрасываем первые два символа (символы шрифтов)
+                    // This shifts the break index to match the cut string; with no break iSpaceBeg
+                    // goes from 0 to -2, so the iSpaceBeg == 0 and > 0 tests both treat it as no
+                    // break.
+                    iSpaceBeg = iSpaceBeg - 2;
+                }
 
                 sttRet = "\"";
 
@@ -428,13 +432,13 @@ namespace PelbeTec
                     }
                     j = ixx;    // первый символ отрезка строки
                     // cix is the last char of the segment before word wrap; e.g. j = 0 and width
-                    // 45 gives cix = 45, one char more than the width, and word wrap usually pulls
-                    // it back to a space.
-                    cix = j + iLineSize; // последний символ отрезка строки - стандартная схема
+                    // 45 gives cix = 44, and word wrap looks one char further for a space.
+                    cix = j + iLineSize - 1; // последний символ отрезка строки - стандартная схема
 
-                    // The segment that reaches the end of the text is the last one: blWasBreak
-                    // ends the loop after it is printed, and it is not padded.
-                    if (cix >= nTotalChars)
+                    // The segment that reaches the end of the text is the last one, unless the
+                    // break is still ahead: blWasBreak ends the loop after it is printed, and it
+                    // is not padded.
+                    if ((cix >= nTotalChars - 1) && (iSpaceBeg <= j))
                     {
                         if (j >= nTotalChars)
                         {
@@ -481,7 +485,7 @@ namespace PelbeTec
                     if (!blNewLine && cix != nTotalChars - 1 && m_iAutoFormatText > 0)
                     {
                         iSpaceCounter = 0;
-                        for (hx = cix; hx >= j; hx--)
+                        for (hx = cix + 1; hx >= j; hx--)
                         {
                             if (stLine[hx] == ' ')
                             {
@@ -535,7 +539,7 @@ namespace PelbeTec
                     else
                     {
                         // последний отрезок строки
-                        if (j < cix)
+                        if (j <= cix)
                         {
                             sttRet = sttRet + "\\x0d\\x" + String.Format("{0:x02}", (int)ch) + " " + stLine.Substring(j, Math.Abs(cix - j) + 1);
                             if (blFlag_AutoFormatText)

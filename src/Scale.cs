@@ -351,7 +351,7 @@ namespace PelbeTec
             {
                 if (DateTime.Now.Subtract(start).TotalMilliseconds >= retryConnectTimeout)
                 {
-                    tcp.EndConnect(connectAsync);
+                    // Closing the client ends the pending connect; EndConnect would wait for it.
                     tcp.Close();
                     throw new TimeoutException("Connect timeout.");
                 }
@@ -900,6 +900,7 @@ namespace PelbeTec
 	        FtpWebResponse ftpResponse = null;
 	        WebClient m_requestWeb = new WebClient();
             Stream strm = null;
+            TcpClient client = null;
 
 	        int i = 0;
 	        int iSend = 0;
@@ -1031,7 +1032,7 @@ namespace PelbeTec
                 // The checksum replaces the placeholder space.
                 packetData[iSend - 1] = (byte)chContentSend;
 
-                TcpClient client = new System.Net.Sockets.TcpClient(IP, this.Port);
+                client = new System.Net.Sockets.TcpClient(IP, this.Port);
                 NetworkStream stream = client.GetStream();
                 stream.Write(packetData, 0, iSend);
                 stream.Flush();
@@ -1095,6 +1096,18 @@ namespace PelbeTec
             catch (System.Exception)
             {
                 m_bResult = false;
+            }
+            finally
+            {
+                // The FTP request stream and the TCP client are released on every way out.
+                if (strm != null)
+                {
+                    strm.Close();
+                }
+                if (client != null)
+                {
+                    client.Close();
+                }
             }
 
             return m_bResult;

@@ -256,9 +256,9 @@ namespace PelbeTec
                 sw.Write((byte)'L'); //кодкоманды 4c4
                 sw.Write((UInt32)0); //Общий код
                 sw.Write((byte)','); // Формат команды
-                // Length = 147 + text length. The text is not padded, so the length grows with the
-                // text.
-                sw.Write((UInt16)(sizePluStructure + pluTextMessage.Length)); //длина пакета, следующих 2 байта
+                // Length = 147 + text length, the text cut to 300 as it is written below. The text
+                // is not padded, so the length grows with the text.
+                sw.Write((UInt16)(sizePluStructure + Math.Min(pluTextMessage.Length, sizeDirectMessageStaticMemory))); //длина пакета, следующих 2 байта
                 sw.Write((byte)':'); //Разделитель ":".
                 // Department and PLU number form the record key. DeletePlu sends the same 6 key
                 // bytes with the same command.
@@ -634,8 +634,8 @@ namespace PelbeTec
             byte[] temp = new byte[5];
             int i1 = 0;
             bool found = false;
-            // Consumes bytes up to 0x0D. Only 5 bytes fit in temp, so a trailer longer than that
-            // throws outside the try.
+            // Consumes bytes up to the 0x0D after ':' and the sum byte, which can be 0x0D itself.
+            // Only 5 bytes fit in temp, so a trailer longer than that throws outside the try.
             while (true)
             {
                 try
@@ -646,7 +646,7 @@ namespace PelbeTec
                 {
                     break;
                 }
-                if (temp[i1] == 0x0D)
+                if (temp[i1] == 0x0D && i1 >= 2 && temp[i1 - 2] == ':')
                 {
                     found = true;
                     break;
@@ -745,7 +745,7 @@ namespace PelbeTec
                 {
                     break;
                 }
-                if (temp[i1] == 0x0D)
+                if (temp[i1] == 0x0D && i1 >= 2 && temp[i1 - 2] == ':')
                 {
                     found = true;
                     break;
@@ -838,7 +838,7 @@ namespace PelbeTec
                 {
                     break;
                 }
-                if (temp[i1] == 0x0D)
+                if (temp[i1] == 0x0D && i1 >= 2 && temp[i1 - 2] == ':')
                 {
                     found = true;
                     break;
@@ -1252,10 +1252,10 @@ namespace PelbeTec
                     {
                         throw new Scale.ScaleOutOfMemoryException();
                     }
-                    // A non-'G' reply that still ends in 0x0D does not throw here. Only a bad end
-                    // byte does.
+                    // Any other non-'G' reply is a rejection of the write.
                     if (temp[startAccChecksum * 8] != 13)
                         throw CreateException("CL5000J", "Bad End Symbol into Package.");
+                    throw CreateException("CL5000J", "Error " + message + " on scale. Bad result.");
                 }
             }
             else
@@ -1399,8 +1399,8 @@ namespace PelbeTec
             BinaryReader sr = new BinaryReader(stream);
 
             byte startByte = sr.ReadByte();
-            // If the read reply does not start with 'W', the table stays all zeros and those zeros
-            // are written back.
+            // If the read reply does not start with 'W', the rest of the 17-byte reply is taken
+            // off and nothing is written back, so the other keys stay.
             if (startByte == 'W')
             {
                 // 13 header bytes follow the 'W': 6 skipped bytes, 2-byte length, ':' and the 4
@@ -1414,7 +1414,8 @@ namespace PelbeTec
             }
             else
             {
-                sr.ReadBytes(resultLen);
+                sr.ReadBytes(resultLen - 1);
+                throw CreateException("CL5000J", "Fail read speedkey table #" + SpeedkeyNumber);
             }
 
 

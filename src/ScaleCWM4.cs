@@ -354,9 +354,10 @@ namespace PelbeTec
 
 
 			#region Вычленение срока годности
-			// Any failure here is swallowed: a marker shorter than 16 characters, a null pluName2,
-			// or an error raised by SendFreeMessage5 or its reply check. The PLU is still sent,
-			// and field 28 stays unset because timel is empty.
+			// A failure before the message is built is swallowed: a marker shorter than 16
+			// characters or a null pluName2. The PLU is still sent, and field 28 stays unset
+			// because timel is empty. An error raised by SendFreeMessage5 or its reply check fails
+			// the send.
 			try
 			{
 				//Вычленение срока годности
@@ -383,7 +384,7 @@ namespace PelbeTec
 					SendFreeMessage5(1, timel);
 				}
 			}
-			catch
+			catch when (timel.Length == 0)
 			{
 			}
 			#endregion
@@ -761,9 +762,9 @@ namespace PelbeTec
 						else
 							iIndex = LastRightSpace(stInData.Substring(0, iCharCounter));
 
-						// A space only at position 0, or at a width of 0, gives 0 here. Cutting
-						// the full width instead keeps the loop moving forward.
-						if (iIndex == 0)
+						// A space only at position 0, or at a width of 0, gives 0 here, and no space
+						// gives -1. Cutting the full width instead keeps the loop moving forward.
+						if (iIndex <= 0)
 							if (stInData.Length < iCharCounter)
 								iIndex = stInData.Length - 1;
 							else

@@ -331,9 +331,9 @@ namespace PelbeTec
                 bw.Write((byte)'L');
                 bw.Write((UInt32)0); // address
                 bw.Write((byte)0x2c); // command
-                // The length field counts the 147-byte fixed part, the message, the three variable
-                // strings and their three length bytes.
-                bw.Write((UInt16)(sizePluStructure + pluTextMessage.Length + sizeArtikul + sizeRollNumber + sizePartyNumber + 3));
+                // The length field counts the 147-byte fixed part, the message cut to 1050 as it is
+                // written below, the three variable strings and their three length bytes.
+                bw.Write((UInt16)(sizePluStructure + Math.Min(pluTextMessage.Length, 1050) + sizeArtikul + sizeRollNumber + sizePartyNumber + 3));
                 bw.Write((byte)0x3a);
                 bw.Write((UInt16)pluDept);
                 bw.Write((UInt32)pluNumber);
@@ -1267,6 +1267,8 @@ namespace PelbeTec
                     {
                         throw CreateException("CL5000J", "Bad End Symbol into Package.");
                     }
+                    // Any other non-'G' reply is a rejection of the write.
+                    throw CreateException("CL5000J", "Error " + message + " on scale. Bad result.");
                 }
             }
             else
@@ -1331,7 +1333,8 @@ namespace PelbeTec
                 bw.Write((byte)'S');
                 bw.Write((UInt32)0); // address
                 bw.Write((byte)0x2c); // command
-                bw.Write((UInt16)(sizeShopStructureLen));
+                // The shop number's 4 bytes count too.
+                bw.Write((UInt16)(sizeShopStructureLen + 4));
                 bw.Write((byte)0x3a);
                 bw.Write(shopNumber);
                 AddStrToWriter(bw, name1, sizeShopName1, true);
@@ -1439,8 +1442,9 @@ namespace PelbeTec
             else
             {
                 // A non-'W' reply is the fixed 17-byte acknowledgement shape. The first byte has
-                // already been read, so reading 17 more takes one byte past it.
-                br.ReadBytes(resultLen);
+                // already been read; nothing is written back, so the other keys stay.
+                br.ReadBytes(resultLen - 1);
+                throw CreateException("CL5000J", "Fail read speedkey table #" + SpeedkeyNumber);
             }
 
             speedkey[keyNumber - 1] = pluNumber;

@@ -24,7 +24,7 @@ namespace PelbeTec.Tests
             Scale scale = Open(clj, 2);
             SetPlu(scale, 1, 7, "Молоко", 1999, 100, LongText(400));
             scale.SendPlu();
-            // Static memory keeps 300 characters of text.
+            // Static memory keeps 300 characters of text, and the frame's length counts those.
             Assert.Equal("WL PLU dept=1 plu=7 name1=Молоко name2= price=1999 tare=100 msg=0 msg2=0 msg3=0 text=" + LongText(300),
                          Line(clj, "WL"));
 
@@ -41,6 +41,11 @@ namespace PelbeTec.Tests
             scale.SendPlu();
             Assert.Equal("WL PLU dept=1 plu=7 name1=Молоко name2= price=2500 fixed tare=100 msg=0 msg2=21 msg3=22 "
                          + "text=\\x04A-12\\x02R7\\x03P99Состав", Line(clj, "WL"));
+            // Type 7 keeps 1050 characters.
+            scale.pluTextMessage = LongText(1100);
+            scale.SendPlu();
+            Assert.StartsWith("WL PLU dept=1 plu=7 ", Line(clj, "WL"));
+            Assert.EndsWith("\\x03P99" + LongText(1050), Line(clj, "WL"));
         }
 
         [Theory]
@@ -94,10 +99,12 @@ namespace PelbeTec.Tests
             scale.SendPlu();
             Assert.Equal(("Сыр", "Российский", 45000u, 5u, 77u, text), ReadBack(scale, 2, 15));
 
-            // A text of 451 characters has a part 2 of one character.
-            scale.pluTextMessage = text.Substring(0, 451);
+            // A text of 451 characters has a part 2 of one character; with "s" that part's sum byte
+            // is 0x0D, and the read still ends where the reply does.
+            scale.pluTextMessage = text.Substring(0, 450) + "s";
             scale.SendPlu();
-            Assert.Equal(text.Substring(0, 451), ReadBack(scale, 2, 15).message);
+            Assert.Equal(scale.pluTextMessage, ReadBack(scale, 2, 15).message);
+            Assert.Equal(scale.pluTextMessage, ReadBack(scale, 2, 15).message);
         }
 
         [Fact]
@@ -126,11 +133,13 @@ namespace PelbeTec.Tests
             Assert.Equal("WM MSG n=5 text=Свежий хлеб", Line(clj, "WM"));
         }
 
-        [Fact]
-        public void SendShopNameDateTimeAndSpeedkey()
+        [Theory]
+        [InlineData(2)]
+        [InlineData(7)]
+        public void SendShopNameDateTimeAndSpeedkey(int type)
         {
             var clj = StandIn("clj");
-            Scale scale = Open(clj, 2);
+            Scale scale = Open(clj, type);
             scale.SendShopName(1, "Магазин", "ул. Ленина 1", "555");
             scale.SendDateTime(2024, 3, 25, 14, 7, 9);
             // Each key is a read of the table, then the whole table written back.
@@ -216,6 +225,9 @@ namespace PelbeTec.Tests
             scale.SendPlu();
             scale.CL5000J_DeletePlu(1, 7);
             Assert.Equal("WL DELETE dept=1 plu=7", Line(clj, "WL DELETE"));
+            // The scale refuses to delete it again, and types 3 and 7 both report that.
+            Assert.Throws<ScaleCL5J.ScaleCL5JException>(() => ((ScaleCL5J)scale.senderScale[3]).DeletePlu(1, 7));
+            Assert.Throws<ScalePrimer5.ScaleCL5JException>(() => ((ScalePrimer5)scale.senderScale[7]).DeletePlu(1, 7));
             Assert.Equal("Молоко", ReadBack(scale, 1, 8).name1);
             Assert.Throws<ScaleCL5J.ScaleCL5JException>(() => ReadBack(scale, 1, 7));
         }

@@ -53,6 +53,36 @@ namespace PelbeTec.Tests
         }
 
         [Fact]
+        public void OpenGivesUpAtTheConnectTimeout()
+        {
+            // A listener whose backlog is full leaves further connects unanswered.
+            Socket full = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            full.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+            full.Listen(0);
+            int port = ((IPEndPoint)full.LocalEndPoint).Port;
+            TcpClient[] waiting = Enumerable.Range(0, 3).Select(i => new TcpClient()).ToArray();
+            try
+            {
+                foreach (TcpClient client in waiting)
+                    client.BeginConnect(IPAddress.Loopback, port, null, null);
+                Thread.Sleep(500);
+                Scale scale = new Scale();
+                scale.Type = 1;
+                scale.IP = "127.0.0.1";
+                scale.Port = port;
+                Stopwatch watch = Stopwatch.StartNew();
+                Assert.Equal(-2, Assert.Throws<Scale.ScaleException>(() => scale.Open()).ErrorNumber);
+                Assert.InRange(watch.ElapsedMilliseconds, 8000, 15000);
+            }
+            finally
+            {
+                foreach (TcpClient client in waiting)
+                    client.Close();
+                full.Close();
+            }
+        }
+
+        [Fact]
         public void TypeAndAddressRules()
         {
             Scale scale = new Scale();

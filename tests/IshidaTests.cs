@@ -24,6 +24,10 @@ namespace PelbeTec.Tests
             Assert.Equal("ISHIDA cmd=1 f1=7 f2=0 f10=0 f11=0 f18=0 f28=1 "
                          + "f58=\"\\x0d\\x08Молоко\\x0d\\x08пастеризо\\x0d\\x08ванноеСостав: молоко\" "
                          + "f59=0 f60=1999 f61=0 f62=4 f63=150 f66=0 f70=0 f78=0 f79=0", Line(ishida, "ISHIDA cmd=1"));
+            // A first word longer than the row is cut at the row's width.
+            scale.pluName1 = "Пастеризованное молоко";
+            scale.SendPlu();
+            Assert.Contains(" f58=\"\\x0d\\x08Пастеризов\\x0d\\x08анное\\x0d\\x08 молокоСостав: молоко\" ", Line(ishida, "ISHIDA cmd=1"));
         }
 
         [Fact]
@@ -48,14 +52,22 @@ namespace PelbeTec.Tests
                              formatter.MakeCommodityName("\x08\x03Сыр российский\rвесовой высшего сорта производитель Алтай"));
                 Assert.Equal("\"\\x0d\\x03 ---\"", formatter.MakeCommodityName("ab"));
 
-                // 20 characters a line and at most 2 lines, wrapped at a space and stretched.
+                // A break in a short name still ends the first line; the second font code's width
+                // (20x10: 33) holds after the break.
+                Assert.Equal("\"\\x0d\\x08 Сыр\\x0d\\x03  \\x0d\\x03 весовой\"", formatter.MakeCommodityName("\x08\x03Сыр\rвесовой"));
+                Assert.EndsWith("\\x0d\\x08 производитель Алтай\"",
+                                formatter.MakeCommodityName("\x03\x08Сыр\rвесовой высшего сорта производитель Алтай"));
+                Assert.Equal("\"\\x0d\\x03  \"", formatter.MakeCommodityName("   "));
+
+                // 20 characters a line and at most 2 lines, wrapped at a space and stretched; a name
+                // without font codes keeps its first letters, and a last single letter is printed.
                 formatter.SetFontAttrs(20, 2, 33, 3, 23, 2, 1);
-                string name = "xyСыр российский весовой высшего сорта производитель";
+                string name = "Сыр российский весовой высшего сорта производитель";
                 Assert.Equal("\"\\x0d\\x03 Сыр       российский\\x0d\\x03 весовой      высшего\"", formatter.MakeCommodityName(name));
-                // Values out of range keep the settings; 0 turns word wrap off, and a line takes one
-                // character more than the width.
+                Assert.Equal("\"\\x0d\\x03 абвгдежзийабвгдежзий\\x0d\\x03 к\"", formatter.MakeCommodityName("абвгдежзийабвгдежзийк"));
+                // Values out of range keep the settings; 0 turns word wrap off.
                 formatter.SetFontAttrs(5, 11, 33, 3, 23, 2, 0);
-                Assert.Equal("\"\\x0d\\x03 Сыр российский весово\\x0d\\x03 й высшего сорта произ\"", formatter.MakeCommodityName(name));
+                Assert.Equal("\"\\x0d\\x03 Сыр российский весов\\x0d\\x03 ой высшего сорта про\"", formatter.MakeCommodityName(name));
             }
             finally
             {

@@ -526,15 +526,19 @@ namespace PelbeTec.Stubs
                         }
                         else
                         {
+                            // A record the scale does not hold is refused, as its read is.
                             uint gone = U16(p, 0) * 1000000 + U32(p, 2);
-                            plus.Remove(gone);
+                            Print("WL DELETE dept=" + U16(p, 0) + " plu=" + U32(p, 2) + (plus.ContainsKey(gone) ? "" : " not held"));
+                            if (!plus.Remove(gone))
+                                return missing;
                             parts.Remove(gone);
-                            Print("WL DELETE dept=" + U16(p, 0) + " plu=" + U32(p, 2));
                         }
                         return ok;
                     }
                     uint key = U16(p, 0) * 1000000 + U32(p, 2);
-                    string line = "WL PLU dept=" + U16(p, 0) + " plu=" + U32(p, 2) + " name1=" + Text(cp1251, p, 7, 40)
+                    // The length is shown where it differs from the payload's (the first of split parts).
+                    string line = "WL PLU" + (U16(raw, 7) != p.Length ? " length=" + U16(raw, 7) : "")
+                                  + " dept=" + U16(p, 0) + " plu=" + U32(p, 2) + " name1=" + Text(cp1251, p, 7, 40)
                                   + " name2=" + Text(cp1251, p, 47, 40) + " price=" + U32(p, 113) + (p[112] == 0 ? "" : " fixed")
                                   + " tare=" + U32(p, 121) + " msg=" + U16(p, 140) + " msg2=" + U16(p, 142) + " msg3=" + U16(p, 144)
                                   + " text=" + Escape(cp1251.GetString(p, 147, p.Length - 147).TrimEnd('\0'));
