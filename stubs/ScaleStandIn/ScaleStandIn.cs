@@ -528,9 +528,9 @@ namespace PelbeTec.Stubs
                         {
                             // A record the scale does not hold is refused, as its read is.
                             uint gone = U16(p, 0) * 1000000 + U32(p, 2);
-                            bool held = plus.Remove(gone);
-                            Print("WL DELETE dept=" + U16(p, 0) + " plu=" + U32(p, 2) + (held ? "" : " not held"));
-                            if (!held)
+                            bool wasHeld = plus.Remove(gone);
+                            Print("WL DELETE dept=" + U16(p, 0) + " plu=" + U32(p, 2) + (wasHeld ? "" : " not held"));
+                            if (!wasHeld)
                                 return missing;
                             parts.Remove(gone);
                         }
