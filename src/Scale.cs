@@ -123,14 +123,14 @@ namespace PelbeTec
             senderScale[1].PassDEBUG(m_logDebug);
 
             // Indexes 2 and 3 are the same sender class. They differ only in DynamicMemory.
-            ScaleCL5J obj1 = new ScaleCL5J();
-            obj1.DynamicMemory = false;
-            senderScale[2] = obj1;
+            ScaleCL5J senderStatic = new ScaleCL5J();
+            senderStatic.DynamicMemory = false;
+            senderScale[2] = senderStatic;
             senderScale[2].PassDEBUG(m_logDebug);
 
-            ScaleCL5J obj2 = new ScaleCL5J();
-            obj2.DynamicMemory = true;
-            senderScale[3] = obj2;
+            ScaleCL5J senderDynamic = new ScaleCL5J();
+            senderDynamic.DynamicMemory = true;
+            senderScale[3] = senderDynamic;
             senderScale[3].PassDEBUG(m_logDebug);
 
             senderScale[4] = new ScaleCL5();
@@ -316,7 +316,7 @@ namespace PelbeTec
             {
                 Close();
                 // Gives the device a second before reconnecting.
-                Thread.Sleep(1000);
+                Thread.Sleep((int)retrySleep);
                 Open();
             }
             catch
@@ -898,7 +898,6 @@ namespace PelbeTec
         {
             FtpWebRequest ftpRequest = null;
 	        FtpWebResponse ftpResponse = null;
-	        WebClient m_requestWeb = new WebClient();
             Stream strm = null;
             TcpClient client = null;
 
@@ -919,15 +918,15 @@ namespace PelbeTec
 	        string stPluEncode = "";
 
 	        string stContentImage = "";
-	        string stGettedChars = "";
+	        string stReceivedChars = "";
 
 	        char chContentSend = (char)0;
 
-	        byte [] m_dataImageFile = new byte [1024];
+	        byte [] dataAnswer = new byte [1024];
 
 	        byte [] packetData = null;
 
-	        Boolean m_bResult = false;
+	        Boolean bResult = false;
 
 	        try
 	        {            
@@ -957,16 +956,14 @@ namespace PelbeTec
                 ftpRequest.EnableSsl = false;
 
                 FileInfo fileInfo = new FileInfo(stImageFileName);
-                long contentLength = fileInfo.Length;
-                Byte[] part = null;
 
                 // An empty file gives null here. That throws on the next line and the method
                 // returns false.
-                part = GetData(fileInfo);
+                Byte[] part = GetData(fileInfo);
                 ftpRequest.ContentLength = part.Length;
                 strm = ftpRequest.GetRequestStream();
 
-                strm.Write(part, 0, (int)part.Length);
+                strm.Write(part, 0, part.Length);
              
                 strm.Close();
                                                        
@@ -992,10 +989,10 @@ namespace PelbeTec
                 }
                                 
                 //Create name for PLU
-                string stFormatPlu = string.Format("{0:d04}", iPlu);
+                string stFormatPlu = iPlu.ToString();
                 // The PLU field length is the number of decimal digits, e.g. 123 -> 3, encoded as
                 // raw values 1, 2, 3.
-                iPluNumberSize = (stFormatPlu = iPlu.ToString()).Length;
+                iPluNumberSize = stFormatPlu.Length;
                 for (i = 0; i < iPluNumberSize; i++)
                 {
                     stPluEncode += (char)(stFormatPlu[i]-0x30);
@@ -1066,36 +1063,36 @@ namespace PelbeTec
 
                 if (exitWhile == true)
                 {
-                    m_bResult = false;
-                    return m_bResult;
+                    bResult = false;
+                    return bResult;
                 }
 
                 // Reads at most 256 bytes of reply in one call.
-                iBytesArrived = stream.Read(m_dataImageFile, 0, 256);
+                iBytesArrived = stream.Read(dataAnswer, 0, 256);
 
                 if (iBytesArrived > 0)
                 {
-                    stGettedChars = System.Text.Encoding.GetEncoding(1251).GetString(m_dataImageFile, 0, iBytesArrived);
+                    stReceivedChars = System.Text.Encoding.GetEncoding(1251).GetString(dataAnswer, 0, iBytesArrived);
                     // The reply counts as accepted only if ":O" follows ".W02:". ":E", a missing
                     // marker, or a marker at position 0 all leave the result false.
-                    int iEndAnswerDelim = stGettedChars.IndexOf(".W02:");
+                    int iEndAnswerDelim = stReceivedChars.IndexOf(".W02:");
                     if (iEndAnswerDelim > 0)
                     {
-                        stContentImage = stGettedChars.Substring(iEndAnswerDelim);
+                        stContentImage = stReceivedChars.Substring(iEndAnswerDelim);
                         if (stContentImage.IndexOf(":O") > 0)
                         {
-                            m_bResult = true;
+                            bResult = true;
                         }
                         else if (stContentImage.IndexOf(":E") > 0)
                         {
-                            m_bResult = false;
+                            bResult = false;
                         }
                     }
                 }
             }
             catch (System.Exception)
             {
-                m_bResult = false;
+                bResult = false;
             }
             finally
             {
@@ -1110,7 +1107,7 @@ namespace PelbeTec
                 }
             }
 
-            return m_bResult;
+            return bResult;
         }
 
         /// <summary>
