@@ -38,7 +38,7 @@ namespace PelbeTec
         private const int sizeScrollMessage = 100;
         private const int sizeScrollMessageText = 80;
         private const int sizeSaleMessage = 30;
-        private const int sizeBarocde = 31;
+        private const int sizeBarcode = 31;
         private const int sizeReadStatusData = 30;
 
         private const int paramNumberBeginStrValue = 801;
@@ -82,10 +82,10 @@ namespace PelbeTec
         /// </summary>
         private const int resultOk = 0x47;
         /// <summary>
-        /// Every acknowledgement is read as 17 bytes. Index 16 (startAccChecksum * 8) must be the
-        /// closing 0x0D.
+        /// Every acknowledgement is read as 17 bytes. Index 16 (resultLen - 1) must be the closing
+        /// 0x0D.
         /// </summary>
-        private const int resultLen = 0 + 17;
+        private const int resultLen = 17;
         private const int sizeIndirectMessage = 400;
         private const int sizeDirectMessageStaticMemory = 300;
         /// <summary>
@@ -165,8 +165,7 @@ namespace PelbeTec
         {
             // Sends the fixed clear-memory frame as stored. Its checksum and length are built into
             // the array and are not recomputed.
-            byte[] commandBuffer = commandClearMemory;
-            stream.Write(commandBuffer, 0, commandBuffer.Length);
+            stream.Write(commandClearMemory, 0, commandClearMemory.Length);
             CheckResult("Clear all PLU");
         }
 
@@ -217,7 +216,7 @@ namespace PelbeTec
 
                 sw.Write((UInt16) 404);    // длинна пакета
                 sw.Write((byte) ':');    // Разделитель
-                sw.Write((UInt32) msgNumber);
+                sw.Write(msgNumber);
                 AddStrToWriter(sw, msgText, sizeIndirectMessage, true);
 
                 sw.Write((byte) ':');
@@ -263,7 +262,7 @@ namespace PelbeTec
                 // Department and PLU number form the record key. DeletePlu sends the same 6 key
                 // bytes with the same command.
                 sw.Write((UInt16)pluDept); //Отдел(4296)
-                sw.Write((UInt32)pluNumber); // номер плу(плу) 0 -107
+                sw.Write(pluNumber); // номер плу(плу) 0 -107
                 sw.Write((byte)pluType); //Тип PLU уп/неуп
                 // Names are zero-padded to 40, 40 and 5 bytes, and longer names are cut.
                 AddStrToWriter(sw, pluName1, sizePluName1, true);//Название ПЛУ 1
@@ -301,7 +300,7 @@ namespace PelbeTec
                 sw.Write((byte) pluTimePack);// время упаковки (часы) по Гринвичу
                 // Shelf life is written as 4 bytes and the pack time as 1 byte. Values over 255
                 // for byte fields keep only their low 8 bits.
-                sw.Write((UInt32)pluDateLife); // заменил на 32 из-18 288 000 в файле не влезало.Срок годности(дни)
+                sw.Write(pluDateLife); // заменил на 32 из-18 288 000 в файле не влезало.Срок годности(дни)
                 sw.Write((byte) pluTimeLife);// срок годности (часы)
                 sw.Write((UInt16) pluNumberMsg); // номер пер. сообщ. ПЛУ шлем
                 sw.Write((UInt16) 0); // неизвестно
@@ -380,7 +379,7 @@ namespace PelbeTec
                 sw.Write((byte)':'); //Разделитель ":".
 
                 sw.Write((UInt16)pluDept); //Отдел(4296)
-                sw.Write((UInt32)pluNumber); // номер плу(плу) 0 -107
+                sw.Write(pluNumber); // номер плу(плу) 0 -107
                 sw.Write((byte)pluType); //Тип PLU уп/неуп
                 AddStrToWriter(sw, pluName1, sizePluName1, true);//Название ПЛУ 1
                 AddStrToWriter(sw, pluName2, sizePluName2, true);//Название ПЛУ 2
@@ -413,7 +412,7 @@ namespace PelbeTec
                 sw.Write((UInt16)pluDateCreate);// дата создания ДД.ММ
                     sw.Write((UInt16)pluDatePack);// дата упаковыкиДД.ММ
                 sw.Write((byte)pluTimePack);// время упаковки (часы) по Гринвичу
-                sw.Write((UInt32)pluDateLife); // заменил на 32 из-18 288 000 в файле не влезало.Срок годности(дни)
+                sw.Write(pluDateLife); // заменил на 32 из-18 288 000 в файле не влезало.Срок годности(дни)
                 sw.Write((byte)pluTimeLife);// срок годности (часы)
                 sw.Write((UInt16)pluNumberMsg); // номер пер. сообщ. ПЛУ шлем
                 sw.Write((UInt16)0); // неизвестно
@@ -457,7 +456,7 @@ namespace PelbeTec
                     // Combined key is department * 1000000 + PLU number, for example department 2,
                     // PLU 15 gives 2000015. It is uint arithmetic, so departments above 4294 wrap
                     // around.
-                    sw.Write((UInt32)(pluDept * 1000000 + pluNumber));
+                    sw.Write(pluDept * 1000000 + pluNumber);
                     AddStrToWriter(sw, msgPart2, msgPart2.Length + 1, true);
                     sw.Write((byte)':');
                     sw.Flush();
@@ -497,7 +496,7 @@ namespace PelbeTec
                     // Cumulative length: 4 + pieces 1..3 + 1.
                     sw.Write((UInt16)(4 + msgPart1.Length + msgPart2.Length + msgPart3.Length + 1)); //длина пакета, следующих 2 байта
                     sw.Write((byte)':'); //Разделитель ":".
-                    sw.Write((UInt32)(pluDept * 1000000 + pluNumber));
+                    sw.Write(pluDept * 1000000 + pluNumber);
                     AddStrToWriter(sw, msgPart3, msgPart3.Length + 1, true);
                     sw.Write((byte)':');
                     sw.Flush();
@@ -534,7 +533,7 @@ namespace PelbeTec
                     // Cumulative length: 4 + pieces 1..4 + 1.
                     sw.Write((UInt16)(4 + msgPart1.Length + msgPart2.Length + msgPart3.Length + msgPart4.Length + 1)); //длина пакета, следующих 2 байта
                     sw.Write((byte)':'); //Разделитель ":".
-                    sw.Write((UInt32)(pluDept * 1000000 + pluNumber));
+                    sw.Write(pluDept * 1000000 + pluNumber);
                     AddStrToWriter(sw, msgPart4, msgPart4.Length + 1, true);
                     sw.Write((byte)':');
                     sw.Flush();
@@ -576,7 +575,7 @@ namespace PelbeTec
 
                 BW.Write((UInt16)(4)); //длина пакета, следующих 2 байта
                 BW.Write((byte)':'); //Разделитель ":".
-                BW.Write((UInt32)(DeptPLUNumber)); 
+                BW.Write(DeptPLUNumber); 
                 BW.Write((byte)':');
                 BW.Flush();
                 byte[] tempBytes = MS.ToArray();
@@ -605,7 +604,7 @@ namespace PelbeTec
                 err = true;
             sr.ReadBytes(6);
             uint dataLen;
-            dataLen = (UInt32)sr.ReadUInt16();
+            dataLen = sr.ReadUInt16();
 
             if (sr.ReadByte() != ':')
                 throw CreateException("CL5000J", "Fail read plu(1), Dyn. Part #2, PLU" + DeptPLUNumber);
@@ -626,7 +625,7 @@ namespace PelbeTec
             }
             else if (dataLen > sizeDirectMessageDynamicPart1 && dataLen < sizeDirectMessageDynamicPart1 + sizeDirectMessageDynamicPart2)
             {
-                dataLen -= (UInt32)sizeDirectMessageDynamicPart1;
+                dataLen -= sizeDirectMessageDynamicPart1;
             }
 
             string res = System.Text.Encoding.GetEncoding(1251).GetString(sr.ReadBytes((int)dataLen));
@@ -678,7 +677,7 @@ namespace PelbeTec
 
                 BW.Write((UInt16)(4)); //длина пакета, следующих 2 байта
                 BW.Write((byte)':'); //Разделитель ":".
-                BW.Write((UInt32)(DeptPLUNumber));
+                BW.Write(DeptPLUNumber);
                 BW.Write((byte)':');
                 BW.Flush();
                 byte[] tempBytes = MS.ToArray();
@@ -707,7 +706,7 @@ namespace PelbeTec
                 err = true;
             sr.ReadBytes(6);
             uint dataLen;
-            dataLen = (UInt32)sr.ReadUInt16();
+            dataLen = sr.ReadUInt16();
 
             if (sr.ReadByte() != ':')
                 throw CreateException("CL5000J", "Fail read plu(I), Dyn. Part#3, PLU" + DeptPLUNumber);
@@ -777,7 +776,7 @@ namespace PelbeTec
 
                 BW.Write((UInt16)(4)); //длина пакета, следующих 2 байта
                 BW.Write((byte)':'); //Разделитель ":".
-                BW.Write((UInt32)(DeptPLUNumber));
+                BW.Write(DeptPLUNumber);
                 BW.Write((byte)':');
                 BW.Flush();
                 byte[] tempBytes = MS.ToArray();
@@ -806,7 +805,7 @@ namespace PelbeTec
                 err = true;
             sr.ReadBytes(6);
             uint dataLen;
-            dataLen = (UInt32)sr.ReadUInt16();
+            dataLen = sr.ReadUInt16();
 
             if (sr.ReadByte() != ':')
                 throw CreateException("CL5000J", "Fail read plu(I). Dyn. Part #4, PLU" + DeptPLUNumber);
@@ -888,7 +887,7 @@ namespace PelbeTec
 
                 BW.Write((UInt16)(4)); //длина пакета, следующих 2 байта
                 BW.Write((byte)':'); //Разделитель ":".
-                BW.Write((UInt32)(dpn)); //номер плу(плу) 0 -107
+                BW.Write(dpn); //номер плу(плу) 0 -107
                 BW.Write((byte)':');
                 BW.Flush();
                 byte[] tempBytes = MS.ToArray();
@@ -918,7 +917,7 @@ namespace PelbeTec
 
             sr.ReadBytes(6);
             uint dataLen;
-            dataLen = (UInt32)sr.ReadUInt16();
+            dataLen = sr.ReadUInt16();
 
             if (sr.ReadByte() != ':')
                 throw CreateException("CL5000J", "Fail read plu(1)");
@@ -1004,7 +1003,7 @@ namespace PelbeTec
                 // only when remLen passes 451.
                 if (remLen > sizeDirectMessageDynamicPart1)
                 {
-                    pluTextMessage = System.Text.Encoding.GetEncoding(1251).GetString(sr.ReadBytes((int)sizeDirectMessageDynamicPart1));
+                    pluTextMessage = System.Text.Encoding.GetEncoding(1251).GetString(sr.ReadBytes(sizeDirectMessageDynamicPart1));
                     if (sr.ReadByte() != 0)
                     {
                         throw CreateException("CL5000J", "Read plu part1, bad MSG last symbol");
@@ -1185,7 +1184,7 @@ namespace PelbeTec
             BinaryReader sr = new BinaryReader(stream);
             byte[] temp = sr.ReadBytes(resultLen);
             byte errNumber = temp[13];
-            if (temp[startAccChecksum * 8] != 0x0D)
+            if (temp[resultLen - 1] != 0x0D)
                 return CreateException("CL5000J", "Error " + message + " on scale. Bad end symbol. ");
             if (errNumber == 'Y' || errNumber == 'X')
                 return new Scale.ScaleOutOfMemoryException();
@@ -1212,7 +1211,7 @@ namespace PelbeTec
 
                 // DateTime.Millisecond only covers 0–999 within the current second, so this
                 // compares millisecond parts, not total time passed.
-                if (Math.Abs(DateTime.Now.Millisecond - startTime) >= 0X320)
+                if (Math.Abs(DateTime.Now.Millisecond - startTime) >= 800)
                 {
                     throw CreateException("CL5000J", "No Receive Answer Package.");
                 }
@@ -1229,8 +1228,8 @@ namespace PelbeTec
                         err = true;
                         break;
                     }
-                    // startAccChecksum * 8 is 16, the last index of the 17-byte reply.
-                    if (i == startAccChecksum * 8)
+                    // Index 16 is the last byte of the 17-byte reply.
+                    if (i == resultLen - 1)
                     {
                         end = true;
                     }
@@ -1253,7 +1252,7 @@ namespace PelbeTec
                         throw new Scale.ScaleOutOfMemoryException();
                     }
                     // Any other non-'G' reply is a rejection of the write.
-                    if (temp[startAccChecksum * 8] != 13)
+                    if (temp[resultLen - 1] != 0x0D)
                         throw CreateException("CL5000J", "Bad End Symbol into Package.");
                     throw CreateException("CL5000J", "Error " + message + " on scale. Bad result.");
                 }
@@ -1272,7 +1271,7 @@ namespace PelbeTec
         {
             year %= 100;
             byte[] Buff;
-            using (MemoryStream MS = new MemoryStream(46 - 24))
+            using (MemoryStream MS = new MemoryStream(22))
             {
                 BinaryWriter BW = new BinaryWriter(MS);
                 BW.Write((byte) 'W');
@@ -1280,7 +1279,7 @@ namespace PelbeTec
                 BW.Write((UInt32) 0); //Общий код
                 BW.Write((byte) ','); // Формат команды
 
-                BW.Write((UInt16) (46 - 40)); //длина пакета, следующих 2 байта
+                BW.Write((UInt16) 6); //длина пакета, следующих 2 байта
                 BW.Write((byte) ':'); //Разделитель ":".
                 BW.Write((byte) year);
                 BW.Write((byte) month);
@@ -1324,7 +1323,7 @@ namespace PelbeTec
 
                 BW.Write((UInt16) sizeShopStructureLen); //длина пакета, следующих 2 байта
                 BW.Write((byte) ':'); //Разделитель ":".
-                BW.Write((UInt32) shopNumber);
+                BW.Write(shopNumber);
                 AddStrToWriter(BW, name1, sizeShopName1, true);
                 AddStrToWriter(BW, name3telnumber, sizeShopName3, true);
                 AddStrToWriter(BW, name2orAddress, sizeShopName2, true);
@@ -1355,8 +1354,6 @@ namespace PelbeTec
         /// </summary>
         public void SendSpeedkey(uint SpeedkeyNumber, uint SpeedkeyType, uint keyNumber, uint pluNumber)
         {
-            int count = countSpeedkey;
-
             byte[] commandBuffer;
             using (MemoryStream MS = new MemoryStream(sizeKeyStructure + sizeByteCommandAdd))
             {
@@ -1389,8 +1386,8 @@ namespace PelbeTec
             stream.Write(commandBuffer, 0, commandBuffer.Length);
             stream.Flush();
 
-            UInt32[] speedkeyPLUArray = new UInt32[count];
-            for (int i = 0; i < count; i++)
+            UInt32[] speedkeyPLUArray = new UInt32[countSpeedkey];
+            for (int i = 0; i < countSpeedkey; i++)
             {
                 speedkeyPLUArray[i] = 0;
             }
@@ -1436,9 +1433,9 @@ namespace PelbeTec
                 BW.Write((UInt16) SpeedkeyNumber);
                 BW.Write((UInt16) SpeedkeyType);
                 int i;
-                for (i = 0; i < count; i++)
+                for (i = 0; i < countSpeedkey; i++)
                 {
-                    BW.Write((UInt32) speedkeyPLUArray[i]);
+                    BW.Write(speedkeyPLUArray[i]);
                 }
                 BW.Write((byte) ':');
                 BW.Flush();
@@ -1467,10 +1464,10 @@ namespace PelbeTec
         public void SendSettingsLabelBarcode(UInt32 GlobalLabel, UInt32 GlobalBarcode, bool CLGlobalLabelHasPriority, uint CLLabelLengthInMM, uint CLTotalLabel, bool CLLabelInvert)
         {
             SetParam(paramNumberGlobalLabelHasPriority, (UInt32)((CLGlobalLabelHasPriority) ? 1 : 0));
-            SetParam(paramNumberLabelLength, (UInt32)(CLLabelLengthInMM * 8));
-            SetParam(paramNumberGlobalLabel, (UInt32)GlobalLabel);
-            SetParam(paramNumberTotalLabel, (UInt32)CLTotalLabel);
-            SetParam(paramNumberGlobalBarcodeNumber, (UInt32)GlobalBarcode);
+            SetParam(paramNumberLabelLength, CLLabelLengthInMM * 8);
+            SetParam(paramNumberGlobalLabel, GlobalLabel);
+            SetParam(paramNumberTotalLabel, CLTotalLabel);
+            SetParam(paramNumberGlobalBarcodeNumber, GlobalBarcode);
             SetParam(paramNumberInvertLabel, (UInt32)((CLLabelInvert) ? 0 : 1));
         
         }
@@ -1483,7 +1480,7 @@ namespace PelbeTec
 
         public void SetParam(uint paramNumber, string Value)
         {
-            SetParam((uint)paramNumber, 0, Value, (uint)sizeParamStr);
+            SetParam(paramNumber, 0, Value, sizeParamStr);
         }
 
         /// <summary>
@@ -1514,7 +1511,7 @@ namespace PelbeTec
                     BW.Write((UInt16) (4 + len)); //длина пакета, следующих 2 байта
                 }
                 BW.Write((byte) ':'); //Разделитель ":".
-                BW.Write((UInt32) paramNumber);
+                BW.Write(paramNumber);
                 if (strValue == null)
                 {
                     BW.Write(Value);
@@ -1562,7 +1559,7 @@ namespace PelbeTec
 
                 BW.Write((UInt16) 4); //длина пакета, следующих 2 байта
                 BW.Write((byte) ':'); //Разделитель ":".
-                BW.Write((UInt32) paramNumber);
+                BW.Write(paramNumber);
                 BW.Write((byte) ':');
                 BW.Flush();
                 byte[] tempBytes = MS.ToArray();
@@ -1720,9 +1717,9 @@ namespace PelbeTec
             statusWeightTare = floatToString(Status.tare, Status.weightDecimalPoint);
 
             // Only a flag value of 1 counts as stable.
-            statusStable = ((Status.stableFlag == 1) ? true : false);
-            statusDept = (uint)Status.dep;
-            statusPlu = (uint)Status.plu;
+            statusStable = Status.stableFlag == 1;
+            statusDept = Status.dep;
+            statusPlu = Status.plu;
         }
 
         /// <summary>
@@ -1732,12 +1729,12 @@ namespace PelbeTec
         public void SendBarcode(UInt32 barcodeNumber, UInt32 barcodeType, string Value)
         {
 
-            if (Value.Length > sizeBarocde - 1)
+            if (Value.Length > sizeBarcode - 1)
             {
-                Value = Value.Substring(0, sizeBarocde - 1);
+                Value = Value.Substring(0, sizeBarcode - 1);
             }
             byte[] commandBuffer;
-            using (MemoryStream MS = new MemoryStream(sizeBarocde + 8 + sizeByteCommandAdd))
+            using (MemoryStream MS = new MemoryStream(sizeBarcode + 8 + sizeByteCommandAdd))
             {
                 BinaryWriter BW = new BinaryWriter(MS);
                 BW.Write((byte) 'W');
@@ -1747,9 +1744,9 @@ namespace PelbeTec
 
                 BW.Write((UInt16) 36); //длина пакета, следующих 2 байта
                 BW.Write((byte) ':'); //Разделитель ":".
-                BW.Write((UInt32) barcodeNumber);
+                BW.Write(barcodeNumber);
                 BW.Write((byte) barcodeType);
-                AddStrToWriter(BW, Value, sizeBarocde, true);
+                AddStrToWriter(BW, Value, sizeBarcode, true);
                 BW.Write((byte) ':');
                 BW.Flush();
                 byte[] tempBytes = MS.ToArray();
@@ -1776,9 +1773,9 @@ namespace PelbeTec
 
             // Text is cut to 29 characters and padded to 30. The command letter is the same byte
             // as resultOk ('G'). Length is 34.
-            if (Value.Length > sizeBarocde - 2)
+            if (Value.Length > sizeSaleMessage - 1)
             {
-                Value = Value.Substring(0, sizeBarocde - 2);
+                Value = Value.Substring(0, sizeSaleMessage - 1);
             }
             byte[] commandBuffer;
             using (MemoryStream MS = new MemoryStream(sizeSaleMessage + 8 + sizeByteCommandAdd))
@@ -1791,7 +1788,7 @@ namespace PelbeTec
 
                 BW.Write((UInt16) (sizeSaleMessage + 4)); //длина пакета, следующих 2 байта
                 BW.Write((byte) ':'); //Разделитель ":".
-                BW.Write((UInt32) saleMessageNumber);
+                BW.Write(saleMessageNumber);
                 AddStrToWriter(BW, Value, sizeSaleMessage, true);
                 BW.Write((byte) ':');
                 BW.Flush();
@@ -1837,9 +1834,9 @@ namespace PelbeTec
                 BW.Write((UInt32) 0); //Общий код
                 BW.Write((byte) ','); // Формат команды
 
-                BW.Write((UInt16) (sizeSaleMessage + 74)); //длина пакета, следующих 2 байта
+                BW.Write((UInt16) (sizeScrollMessage + 4)); //длина пакета, следующих 2 байта
                 BW.Write((byte) ':'); //Разделитель ":".
-                BW.Write((UInt32) scrollMessageNumber);
+                BW.Write(scrollMessageNumber);
                 BW.Write((byte) 0);
                 BW.Write((byte) 0);
                 BW.Write((byte) 1);
@@ -1877,9 +1874,9 @@ namespace PelbeTec
         /// </summary>
         public void SendOrigin(UInt32 originNumber, string Value)
         {
-            if (Value.Length > sizeBarocde)
+            if (Value.Length > sizeOriginText - 1)
             {
-                Value = Value.Substring(0, sizeBarocde);
+                Value = Value.Substring(0, sizeOriginText - 1);
             }
 
             byte[] commandBuffer;
@@ -1893,7 +1890,7 @@ namespace PelbeTec
 
                 BW.Write((UInt16) (sizeOriginText + 4)); //длина пакета, следующих 2 байта
                 BW.Write((byte) ':'); //Разделитель ":".
-                BW.Write((UInt32) originNumber);
+                BW.Write(originNumber);
                 AddStrToWriter(BW, Value, sizeOriginText, true);
                 BW.Write((byte) ':');
                 BW.Flush();
@@ -2013,7 +2010,7 @@ namespace PelbeTec
 
                 BW.Write((UInt16) (sizePCSText + 4)); //длина пакета, следующих 2 байта
                 BW.Write((byte) ':'); //Разделитель ":".
-                BW.Write((UInt32) pcsNumber);
+                BW.Write(pcsNumber);
                 AddStrToWriter(BW, Value, sizePCSText, true);
                 BW.Write((byte) ':');
                 BW.Flush();
@@ -2054,7 +2051,7 @@ namespace PelbeTec
                 BW.Write((UInt16) 6); //длина пакета, следующих 2 байта
                 BW.Write((byte) ':'); //Разделитель ":".
                 BW.Write((UInt16) deptNumber);
-                BW.Write((UInt32) pluNumber);
+                BW.Write(pluNumber);
                 BW.Write((byte) ':');
                 BW.Flush();
                 byte[] tempBytes = MS.ToArray();
