@@ -29,7 +29,7 @@ namespace PelbeTec
         private const int sizeScrollMessage = 100;
         private const int sizeScrollMessageText = 80;
         private const int sizeSaleMessage = 30;
-        private const int sizeBarocde = 31;
+        private const int sizeBarcode = 31;
 
         private const int sizeReadStatusData = 30;
 
@@ -48,9 +48,9 @@ namespace PelbeTec
         /// <summary>
         /// A numeric parameter payload is the 4-byte parameter number plus the 4-byte value, so 8.
         /// </summary>
-        private const int sizeSetParamUint = 9 - 1;
+        private const int sizeSetParamUint = 8;
 
-        private const int countSpeedkey = 12 * 12;
+        private const int countSpeedkey = 144;
         /// <summary>
         /// The key table is 144 entries of 4 bytes plus the 2-byte key number and 2-byte key type:
         /// 4 * 144 + 4 = 580.
@@ -68,13 +68,13 @@ namespace PelbeTec
 
         /// <summary>
         /// The direct message of a dynamic PLU is split at byte offsets 450, 1050, 1650 and 2100.
-        /// These give part sizes of 450, 600, 600 and 450 bytes. The reads below use the same
-        /// offsets as literals, so a change here must be matched there.
+        /// These give part sizes of 450, 600, 600 and 450 bytes. The reads below use the offsets
+        /// 1050 and 1650 as literals, so a change here must be matched there.
         /// </summary>
-        private const int sizeDirectMessageDynamicPart1 = 1050 - 600;
-        private const int sizeDirectMessageDynamicPart2 = 1650 - 1050;
-        private const int sizeDirectMessageDynamicPart3 = 2700 - 2100;
-        private const int sizeDirectMessageDynamicPart4 = 2100 - 1650;
+        private const int sizeDirectMessageDynamicPart1 = 450;
+        private const int sizeDirectMessageDynamicPart2 = 600;
+        private const int sizeDirectMessageDynamicPart3 = 600;
+        private const int sizeDirectMessageDynamicPart4 = 450;
 
         private const int sizePluStructure = 147;
 
@@ -88,9 +88,9 @@ namespace PelbeTec
         /// Every acknowledgement is a fixed 17 bytes. Its first byte is resultOk on success, and
         /// its last byte is 0x0d.
         /// </summary>
-        private const int resultLen = sizeByteCommandAdd + 1;
+        private const int resultLen = 17;
 
-        private const int sizeIndirectMessage = 0x190;
+        private const int sizeIndirectMessage = 400;
         private const int sizeDirectMessageStaticMemory = 300;
 
         /// <summary>
@@ -290,7 +290,7 @@ namespace PelbeTec
                 bw.Write((byte)0x2c); // command
                 bw.Write((UInt16)(4 + sizeIndirectMessage));
                 bw.Write((byte)0x3a);
-                bw.Write((UInt32)msgNumber);
+                bw.Write(msgNumber);
                 AddStrToWriter(bw, msgText, sizeIndirectMessage, true);
                 bw.Write((byte)0x3a);
                 bw.Flush();
@@ -336,22 +336,22 @@ namespace PelbeTec
                 bw.Write((UInt16)(sizePluStructure + Math.Min(pluTextMessage.Length, 1050) + sizeArtikul + sizeRollNumber + sizePartyNumber + 3));
                 bw.Write((byte)0x3a);
                 bw.Write((UInt16)pluDept);
-                bw.Write((UInt32)pluNumber);
+                bw.Write(pluNumber);
                 bw.Write((byte)pluType);
                 // Names are fixed-width fields, zero-padded or cut to 40, 40 and 5 bytes, so every
                 // field after them stays at a fixed offset.
-                AddStrToWriter(bw, pluName1, 40, true);
-                AddStrToWriter(bw, pluName2, 40, true);
-                AddStrToWriter(bw, pluName3, 5, true);
+                AddStrToWriter(bw, pluName1, sizePluName1, true);
+                AddStrToWriter(bw, pluName2, sizePluName2, true);
+                AddStrToWriter(bw, pluName3, sizePluName3, true);
 
                 bw.Write((UInt16)pluGroupCode);
                 bw.Write((UInt16)pluNumberLabel);
                 bw.Write((UInt16)0);
                 bw.Write((UInt16)pluExtOrigin);
                 bw.Write((byte)0);
-                bw.Write((UInt32)pluExtFixedWeight);
+                bw.Write(pluExtFixedWeight);
 
-                bw.Write((UInt32)pluItemCode);
+                bw.Write(pluItemCode);
                 bw.Write((UInt16)pluExtPCS);
                 bw.Write((byte)pluSYmbol);
 
@@ -360,16 +360,16 @@ namespace PelbeTec
                 if (pluFixedPrice == 0)
                 {
                     bw.Write((byte)0);
-                    bw.Write((UInt32)pluPrice);
+                    bw.Write(pluPrice);
                 }
                 else
                 {
                     bw.Write((byte)1);
-                    bw.Write((UInt32)pluFixedPrice);
+                    bw.Write(pluFixedPrice);
                 }
                 bw.Write((UInt32)0x00);
 
-                bw.Write((UInt32)pluWeightTare);
+                bw.Write(pluWeightTare);
 
                 bw.Write((byte)0x00);
 
@@ -380,13 +380,13 @@ namespace PelbeTec
                 bw.Write((UInt16)pluDatePack);
                 bw.Write((byte)pluTimePack);
 
-                bw.Write((UInt32)pluDateLife);
+                bw.Write(pluDateLife);
                 bw.Write((byte)pluTimeLife);
 
                 bw.Write((UInt16)pluNumberMsg);
                 // Message numbers 2 and 3 come from SetAdditionalParams, not from the arguments.
-                bw.Write((UInt16)(UInt16)m_uiNumberMsg2);
-                bw.Write((UInt16)(UInt16)m_uiNumberMsg3);
+                bw.Write((UInt16)m_uiNumberMsg2);
+                bw.Write((UInt16)m_uiNumberMsg3);
                 bw.Write((byte)pluTextNumber);
 
                 bw.Write((byte)sizeArtikul);
@@ -474,36 +474,36 @@ namespace PelbeTec
                 bw.Write((UInt16)(sizePluStructure + msgPart1.Length + msgPart2.Length + 1));
                 bw.Write((byte)0x3a);
                 bw.Write((UInt16)pluDept);
-                bw.Write((UInt32)pluNumber);
+                bw.Write(pluNumber);
                 bw.Write((byte)pluType);
-                AddStrToWriter(bw, pluName1, 40, true);
-                AddStrToWriter(bw, pluName2, 40, true);
-                AddStrToWriter(bw, pluName3, 5, true);
+                AddStrToWriter(bw, pluName1, sizePluName1, true);
+                AddStrToWriter(bw, pluName2, sizePluName2, true);
+                AddStrToWriter(bw, pluName3, sizePluName3, true);
 
                 bw.Write((UInt16)pluGroupCode);
                 bw.Write((UInt16)pluNumberLabel);
                 bw.Write((UInt16)0);
                 bw.Write((UInt16)pluExtOrigin);
                 bw.Write((byte)0);
-                bw.Write((UInt32)pluExtFixedWeight);
+                bw.Write(pluExtFixedWeight);
 
-                bw.Write((UInt32)pluItemCode);
+                bw.Write(pluItemCode);
                 bw.Write((UInt16)pluExtPCS);
                 bw.Write((byte)pluSYmbol);
 
                 if (pluFixedPrice == 0)
                 {
                     bw.Write((byte)0);
-                    bw.Write((UInt32)pluPrice);
+                    bw.Write(pluPrice);
                 }
                 else
                 {
                     bw.Write((byte)1);
-                    bw.Write((UInt32)pluFixedPrice);
+                    bw.Write(pluFixedPrice);
                 }
                 bw.Write((UInt32)0x00);
 
-                bw.Write((UInt32)pluWeightTare);
+                bw.Write(pluWeightTare);
 
                 bw.Write((byte)0x00);
 
@@ -514,7 +514,7 @@ namespace PelbeTec
                 bw.Write((UInt16)pluDatePack);
                 bw.Write((byte)pluTimePack);
 
-                bw.Write((UInt32)pluDateLife);
+                bw.Write(pluDateLife);
                 bw.Write((byte)pluTimeLife);
 
                 bw.Write((UInt16)pluNumberMsg);
@@ -544,7 +544,7 @@ namespace PelbeTec
             if (msgPart2.Length > 0)
             {
                 using (MemoryStream m =
-                                new MemoryStream((5 - 1) + msgPart2.Length + sizeByteCommandAdd))
+                                new MemoryStream(4 + msgPart2.Length + sizeByteCommandAdd))
                 {
                     BinaryWriter bw = new BinaryWriter(m);
                     bw.Write((byte)'W');
@@ -553,7 +553,7 @@ namespace PelbeTec
                     bw.Write((byte)0x2c); // command
                     // Each later frame's length field is cumulative: 4 bytes of key plus every
                     // part so far plus one.
-                    bw.Write((UInt16)(((5 - 1) + msgPart1.Length +
+                    bw.Write((UInt16)((4 + msgPart1.Length +
                                            msgPart2.Length + 1)));
                     bw.Write((byte)0x3a);
                     // Later parts are keyed by dept * 1000000 + number. For example, dept 2 and
@@ -584,14 +584,14 @@ namespace PelbeTec
 
             if (msgPart3.Length > 0)
             {
-                using (MemoryStream m = new MemoryStream((5 - 1) + msgPart3.Length + sizeByteCommandAdd))
+                using (MemoryStream m = new MemoryStream(4 + msgPart3.Length + sizeByteCommandAdd))
                 {
                     BinaryWriter bw = new BinaryWriter(m);
                     bw.Write((byte)'W');
                     bw.Write((byte)'l');
                     bw.Write((UInt32)1); // address
                     bw.Write((byte)0x2c); // command
-                    bw.Write((UInt16)(((5 - 1) + msgPart1.Length +
+                    bw.Write((UInt16)((4 + msgPart1.Length +
                                            msgPart2.Length + msgPart3.Length + 1)));
                     bw.Write((byte)0x3a);
                     bw.Write(pluDept * 1000000 + pluNumber);
@@ -620,14 +620,14 @@ namespace PelbeTec
             if (msgPart4.Length > 0)
             {
                 using (MemoryStream m =
-                                new MemoryStream((5 - 1) + msgPart4.Length + sizeByteCommandAdd))
+                                new MemoryStream(4 + msgPart4.Length + sizeByteCommandAdd))
                 {
                     BinaryWriter bw = new BinaryWriter(m);
                     bw.Write((byte)'W');
                     bw.Write((byte)'l');
                     bw.Write((UInt32)2); // address
                     bw.Write((byte)0x2c); // command
-                    bw.Write((UInt16)(((5 - 1) + msgPart1.Length +
+                    bw.Write((UInt16)((4 + msgPart1.Length +
                                            msgPart2.Length + msgPart3.Length + msgPart4.Length + 1)));
                     bw.Write((byte)0x3a);
                     bw.Write(pluDept * 1000000 + pluNumber);
@@ -666,7 +666,7 @@ namespace PelbeTec
                 bw.Write((byte)'l');
                 bw.Write((UInt32)0); // address
                 bw.Write((byte)0x2c); // command
-                bw.Write((UInt16)(5 - 1));
+                bw.Write((UInt16)4);
                 bw.Write((byte)0x3a);
                 bw.Write(DeptPLUNumber);
                 bw.Write((byte)0x3a);
@@ -703,7 +703,7 @@ namespace PelbeTec
             br.ReadBytes(6);
 
             UInt32 uiPacketLen = br.ReadUInt16();
-            if (br.ReadByte() != (byte)0x3a)
+            if (br.ReadByte() != 0x3a)
             {
                 throw CreateException("CL5000J", "Fail read plu(1), Dyn. Part #2, PLU" + DeptPLUNumber);
             }
@@ -725,11 +725,11 @@ namespace PelbeTec
             uiPacketLen -= 4;
             if (uiPacketLen >= 1050)
             {
-                uiPacketLen = 600;
+                uiPacketLen = sizeDirectMessageDynamicPart2;
             }
-            else if (uiPacketLen > 450 && uiPacketLen < 1050)
+            else if (uiPacketLen > sizeDirectMessageDynamicPart1 && uiPacketLen < 1050)
             {
-                uiPacketLen -= 450;
+                uiPacketLen -= sizeDirectMessageDynamicPart1;
             }
 
             string pluTextMessage = Encoding.GetEncoding(1251).GetString(br.ReadBytes((int)uiPacketLen));
@@ -780,7 +780,7 @@ namespace PelbeTec
                 bw.Write((byte)'l');
                 bw.Write((UInt32)1); // address
                 bw.Write((byte)0x2c); // command
-                bw.Write((UInt16)(5 - 1));
+                bw.Write((UInt16)4);
                 bw.Write((byte)0x3a);
                 bw.Write(DeptPLUNumber);
                 bw.Write((byte)0x3a);
@@ -814,7 +814,7 @@ namespace PelbeTec
             br.ReadBytes(6);
 
             UInt32 uiPacketLen = br.ReadUInt16();
-            if (br.ReadByte() != (byte)0x3a)
+            if (br.ReadByte() != 0x3a)
             {
                 throw CreateException("CL5000J", "Fail read plu(I), Dyn. Part#3, PLU" + DeptPLUNumber);
             }
@@ -832,7 +832,7 @@ namespace PelbeTec
             uiPacketLen -= 4;
             if (uiPacketLen >= 1650)
             {
-                uiPacketLen = 600;
+                uiPacketLen = sizeDirectMessageDynamicPart3;
             }
             else if (uiPacketLen > 1050 && uiPacketLen < 1650)
             {
@@ -884,7 +884,7 @@ namespace PelbeTec
                 bw.Write((byte)'l');
                 bw.Write((UInt32)2); // address
                 bw.Write((byte)0x2c); // command
-                bw.Write((UInt16)(5 - 1));
+                bw.Write((UInt16)4);
                 bw.Write((byte)0x3a);
                 bw.Write(DeptPLUNumber);
                 bw.Write((byte)0x3a);
@@ -918,7 +918,7 @@ namespace PelbeTec
             br.ReadBytes(6);
 
             UInt32 uiPacketLen = br.ReadUInt16();
-            if (br.ReadByte() != (byte)0x3a)
+            if (br.ReadByte() != 0x3a)
             {
                 throw CreateException("CL5000J", "Fail read plu(I). Dyn. Part #4, PLU" + DeptPLUNumber);
             }
@@ -999,7 +999,7 @@ namespace PelbeTec
                 bw.Write((byte)'L');
                 bw.Write((UInt32)0); // address
                 bw.Write((byte)0x2c); // command
-                bw.Write((UInt16)(5 - 1));
+                bw.Write((UInt16)4);
                 bw.Write((byte)0x3a);
                 bw.Write(uiTempPLU);
                 bw.Write((byte)0x3a);
@@ -1030,7 +1030,7 @@ namespace PelbeTec
             br.ReadBytes(6);
 
             uint uiPacketLen = br.ReadUInt16();
-            if (br.ReadByte() != (byte)0x3a)
+            if (br.ReadByte() != 0x3a)
             {
                 throw CreateException("CL5000J", "Fail read plu(1)");
             }
@@ -1041,7 +1041,7 @@ namespace PelbeTec
             pluDept = br.ReadUInt16();
             pluNumber = br.ReadUInt32();
             pluType = br.ReadByte();
-            pluName1 = Encoding.GetEncoding(1251).GetString(br.ReadBytes(40));
+            pluName1 = Encoding.GetEncoding(1251).GetString(br.ReadBytes(sizePluName1));
 
             str = "";
             // This keeps only the characters before the first zero. Padding and anything after it
@@ -1058,7 +1058,7 @@ namespace PelbeTec
                 }
             }
             pluName1 = str;
-            pluName2 = Encoding.GetEncoding(1251).GetString(br.ReadBytes(40));
+            pluName2 = Encoding.GetEncoding(1251).GetString(br.ReadBytes(sizePluName2));
 
             str = "";
             for (int i = 0; i < pluName2.Length; i++)
@@ -1076,7 +1076,7 @@ namespace PelbeTec
 
             // The 5-byte field read here as pluStrLogo is the one written from the pluName3
             // argument.
-            pluStrLogo = Encoding.GetEncoding(1251).GetString(br.ReadBytes(5));
+            pluStrLogo = Encoding.GetEncoding(1251).GetString(br.ReadBytes(sizePluName3));
 
             pluGroupCode = br.ReadUInt16();
             pluNumberLabel = br.ReadUInt16();
@@ -1223,7 +1223,6 @@ namespace PelbeTec
             byte[] packet = new byte[resultLen];
             int iLen = 0;
             DateTime globalStartTime = DateTime.Now;
-            int iEnd = globalStartTime.Millisecond;
             bool hasFinish = false;
             do
             {
@@ -1374,9 +1373,7 @@ namespace PelbeTec
         /// </summary>
         private byte[] createSpeedkeyPacketCL5J(uint SpeedkeyNumber, uint SpeedkeyType)
         {
-            int countSpeedkey1 = countSpeedkey;
-
-            using (MemoryStream m = new MemoryStream(sizeByteCommandAdd + 4 + 4 * countSpeedkey1))
+            using (MemoryStream m = new MemoryStream(sizeByteCommandAdd + 4 + 4 * countSpeedkey))
             {
                 BinaryWriter bw = new BinaryWriter(m);
                 bw.Write((byte)'R');
@@ -1413,15 +1410,13 @@ namespace PelbeTec
         /// </summary>
         public void SendSpeedkey(uint SpeedkeyNumber, uint SpeedkeyType, uint keyNumber, uint pluNumber)
         {
-            int countSpeedkey1 = countSpeedkey;
-
             byte[] packet = createSpeedkeyPacketCL5J(SpeedkeyNumber, SpeedkeyType);
             stream.Write(packet, 0, packet.Length);
             stream.Flush();
 
-            UInt32[] speedkey = new UInt32[countSpeedkey1];
+            UInt32[] speedkey = new UInt32[countSpeedkey];
 
-            for (int i = 0; i < countSpeedkey1; i++)
+            for (int i = 0; i < countSpeedkey; i++)
             {
                 speedkey[i] = 0;
             }
@@ -1449,7 +1444,7 @@ namespace PelbeTec
 
             speedkey[keyNumber - 1] = pluNumber;
 
-            using (MemoryStream m = new MemoryStream(sizeByteCommandAdd + 4 + 4 * countSpeedkey1))
+            using (MemoryStream m = new MemoryStream(sizeByteCommandAdd + 4 + 4 * countSpeedkey))
             {
                 BinaryWriter bw = new BinaryWriter(m);
                 bw.Write((byte)'W');
@@ -1460,7 +1455,7 @@ namespace PelbeTec
                 bw.Write((byte)0x3a);
                 bw.Write((UInt16)SpeedkeyNumber);
                 bw.Write((UInt16)SpeedkeyType);
-                for (int i = 0; i < countSpeedkey1; i += 1)
+                for (int i = 0; i < countSpeedkey; i += 1)
                 {
                     bw.Write(speedkey[i]);
                 }
@@ -1496,10 +1491,10 @@ namespace PelbeTec
             SetParam(paramNumberGlobalLabelHasPriority, (CLGlobalLabelHasPriority ? (uint)1 : (uint)0));
             // The scale takes the label length as millimetres times 8. For example, 40 mm is sent
             // as 320.
-            SetParam(paramNumberLabelLength, (uint)(CLLabelLengthInMM * 8));
-            SetParam(paramNumberGlobalLabel, (uint)(GlobalLabel));
-            SetParam(paramNumberTotalLabel, (uint)(CLTotalLabel));
-            SetParam(paramNumberGlobalBarcodeNumber, (uint)(GlobalBarcode));
+            SetParam(paramNumberLabelLength, CLLabelLengthInMM * 8);
+            SetParam(paramNumberGlobalLabel, GlobalLabel);
+            SetParam(paramNumberTotalLabel, CLTotalLabel);
+            SetParam(paramNumberGlobalBarcodeNumber, GlobalBarcode);
             // True is sent as 0 and false as 1.
             SetParam(paramNumberInvertLabel, (uint)(CLLabelInvert ? 0 : 1));
         }
@@ -1638,13 +1633,13 @@ namespace PelbeTec
             br.ReadBytes(6);
 
             UInt16 len = br.ReadUInt16();
-            bool isUint = (len != 8);
+            bool isString = (len != sizeSetParamUint);
 
             br.ReadByte();
-            UInt32 uiReadParamNumber = br.ReadUInt32();
+            br.ReadUInt32();
 
             object obj = null;
-            if (isUint)
+            if (isString)
             {
                 // len - 4 removes the 4-byte parameter number, leaving just the value bytes.
                 byte[] val = br.ReadBytes(len - 4);
@@ -1745,7 +1740,7 @@ namespace PelbeTec
         /// </summary>
         private string floatToString(uint value, uint decimalPoint)
         {
-            decimal weight = (decimal)value;
+            decimal weight = value;
             weight = weight / (decimal)Math.Pow(10, decimalPoint);
             string result = weight.ToString();
             return result;
@@ -1760,7 +1755,7 @@ namespace PelbeTec
             statusPrice = floatToString(Status.price, Status.priceDecimalPoint);
             statusWeightTare = floatToString(Status.tare, Status.weightDecimalPoint);
             // Only a flag value of exactly 1 counts as stable.
-            statusStable = (Status.stableFlag == 1) ? true : false;
+            statusStable = Status.stableFlag == 1;
             statusDept = Status.dep;
             statusPlu = Status.plu;
         }
@@ -1769,23 +1764,23 @@ namespace PelbeTec
         {
             // The barcode is cut to 30 characters so the 31-byte field always ends in a zero. The
             // length field of 36 counts the 4-byte number, the 1-byte type and the 31-byte field.
-            if (Value.Length > (sizeBarocde - 1))
+            if (Value.Length > (sizeBarcode - 1))
             {
-                Value = Value.Substring(0, (sizeBarocde - 1));
+                Value = Value.Substring(0, (sizeBarcode - 1));
             }
 
-            using (MemoryStream m = new MemoryStream(sizeByteCommandAdd + sizeBarocde + 5))
+            using (MemoryStream m = new MemoryStream(sizeByteCommandAdd + sizeBarcode + 5))
             {
                 BinaryWriter bw = new BinaryWriter(m);
                 bw.Write((byte)'W');
                 bw.Write((byte)'B');
                 bw.Write((UInt32)0); // address
                 bw.Write((byte)0x2c); // command
-                bw.Write((UInt16)(5 + sizeBarocde));
+                bw.Write((UInt16)(5 + sizeBarcode));
                 bw.Write((byte)0x3a);
-                bw.Write((UInt32)barcodeNumber);
+                bw.Write(barcodeNumber);
                 bw.Write((byte)barcodeType);
-                AddStrToWriter(bw, Value, sizeBarocde, true);
+                AddStrToWriter(bw, Value, sizeBarcode, true);
 
                 bw.Write((byte)0x3a);
                 bw.Flush();
@@ -1827,7 +1822,7 @@ namespace PelbeTec
                 bw.Write((byte)0x2c); // command
                 bw.Write((UInt16)(4 + sizeSaleMessage));
                 bw.Write((byte)0x3a);
-                bw.Write((UInt32)saleMessageNumber);
+                bw.Write(saleMessageNumber);
                 AddStrToWriter(bw, Value, sizeSaleMessage, true);
                 bw.Write((byte)0x3a);
                 bw.Flush();
@@ -1860,16 +1855,16 @@ namespace PelbeTec
                 Value = Value.Substring(0, (sizeScrollMessageText - 1));
             }
 
-            using (MemoryStream m = new MemoryStream(112 + 4))
+            using (MemoryStream m = new MemoryStream(sizeByteCommandAdd + sizeScrollMessage))
             {
                 BinaryWriter bw = new BinaryWriter(m);
                 bw.Write((byte)'W');
                 bw.Write((byte)'H');
                 bw.Write((UInt32)0); // address
                 bw.Write((byte)0x2c); // command
-                bw.Write((UInt16)(112 - 8));
+                bw.Write((UInt16)(4 + sizeScrollMessage));
                 bw.Write((byte)0x3a);
-                bw.Write((UInt32)scrollMessageNumber);
+                bw.Write(scrollMessageNumber);
                 bw.Write((byte)0);
                 bw.Write((byte)0);
                 bw.Write((byte)1);
@@ -1905,9 +1900,9 @@ namespace PelbeTec
         {
             // The text is cut to 31 characters, so the 32-byte origin field keeps at least one
             // zero. The length field is 36.
-            if ((Value.Length > sizeBarocde))
+            if ((Value.Length > sizeOriginText - 1))
             {
-                Value = Value.Substring(0, sizeBarocde);
+                Value = Value.Substring(0, sizeOriginText - 1);
             }
 
             using (MemoryStream m = new MemoryStream(sizeOriginText + sizeByteCommandAdd + 4))
@@ -1919,7 +1914,7 @@ namespace PelbeTec
                 bw.Write((byte)0x2c); // command
                 bw.Write((UInt16)(4 + sizeOriginText));
                 bw.Write((byte)0x3a);
-                bw.Write((UInt32)originNumber);
+                bw.Write(originNumber);
                 AddStrToWriter(bw, Value, sizeOriginText, true);
                 bw.Write((byte)0x3a);
                 bw.Flush();
