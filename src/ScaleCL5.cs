@@ -443,7 +443,7 @@ namespace PelbeTec
                 // The scale gets a flag saying whether the price is fixed, and the same price
                 // field then carries either the fixed price or the per-kg price. Any non-zero
                 // fixed price wins over pluPrice.
-                AddToWriterCL5Data(writer, sendPluUseFixedPrice, sendPluUseFixedPriceType, pluFixedPrice == 0 ? (UInt32)0 : (UInt32)1);
+                AddToWriterCL5Data(writer, sendPluUseFixedPrice, sendPluUseFixedPriceType, pluFixedPrice == 0 ? 0u : 1u);
                 if (pluFixedPrice == 0)
                     AddToWriterCL5Data(writer, sendPluPrice, sendPluPriceType, pluPrice);
                 else
@@ -547,9 +547,8 @@ namespace PelbeTec
 
         /// <summary>
         /// Reads the reply byte by byte. Bytes before ':' are skipped. After it, an 'E' marks the
-        /// reply as an error and everything from that byte on is collected. Reading stops at byte
-        /// 0x0A, which is compared through the sendPluName1 constant because it has the same value
-        /// as byteEndSend.
+        /// reply as an error and everything from that byte on is collected. Reading stops at
+        /// byteEndSend (0x0A).
         /// </summary>
         private void CheckResult(string message)
         {
@@ -593,7 +592,7 @@ namespace PelbeTec
                         message2 = b.ToString() + " - " + i.ToString();
                         isError = true;
                     }
-                    else if (b == sendPluName1)
+                    else if (b == byteEndSend)
                         break;
                 }
 
@@ -816,7 +815,7 @@ namespace PelbeTec
             using (MemoryStream stream1 = new MemoryStream())
             {
                 BinaryWriter writer = new BinaryWriter(stream1);
-                str = string.Format("I60A60");
+                str = "I60A60";
                 AddToWriterStr(writer, str);
                 writer.Write(byteEndSend);
                 writer.Flush();
@@ -844,42 +843,42 @@ namespace PelbeTec
             // The data length is hex text read up to the comma, so an empty or non-hex value
             // throws a FormatException.
             int dataLen = Int32.Parse(str1, System.Globalization.NumberStyles.AllowHexSpecifier);
-            int SratusDataI = 0;
-            int weigth = 0, price = 0, tare = 0, stable = 0, dept = 0, plu = 0, decimalPointWeight = 0, decimalPointPrice = 0;
-            while (SratusDataI < dataLen)
+            int bytesRead = 0;
+            int weight = 0, price = 0, tare = 0, stable = 0, dept = 0, plu = 0, decimalPointWeight = 0, decimalPointPrice = 0;
+            while (bytesRead < dataLen)
             {
-                byte tmbByte = reader.ReadByte();
-                SratusDataI++;
-                switch ((char)tmbByte)
+                byte fieldCode = reader.ReadByte();
+                bytesRead++;
+                switch ((char)fieldCode)
                 {
                     case 'W':
-                        weigth = ReadInt(reader, ref SratusDataI);
+                        weight = ReadInt(reader, ref bytesRead);
                         break;
                     case 'P':
-                        price = ReadInt(reader, ref SratusDataI);
+                        price = ReadInt(reader, ref bytesRead);
                         break;
                     case 'T':
                         // For 'T' one extra byte is skipped before the usual ReadInt, which itself
                         // skips one more byte, so the tare value starts one byte later than the
                         // other fields.
                         reader.ReadByte();
-                        SratusDataI++;
-                        tare = ReadInt(reader, ref SratusDataI);
+                        bytesRead++;
+                        tare = ReadInt(reader, ref bytesRead);
                         break;
                     case 'S':
-                        stable = ReadInt(reader, ref SratusDataI);
+                        stable = ReadInt(reader, ref bytesRead);
                         break;
                     case 'D':
-                        dept = ReadInt(reader, ref SratusDataI);
+                        dept = ReadInt(reader, ref bytesRead);
                         break;
                     case 'N':
-                        plu = ReadInt(reader, ref SratusDataI);
+                        plu = ReadInt(reader, ref bytesRead);
                         break;
                     case 'w':
-                        decimalPointWeight = ReadInt(reader, ref SratusDataI);
+                        decimalPointWeight = ReadInt(reader, ref bytesRead);
                         break;
                     case 'p':
-                        decimalPointPrice = ReadInt(reader, ref SratusDataI);
+                        decimalPointPrice = ReadInt(reader, ref bytesRead);
                         break;
                     default:
                         break;
@@ -889,10 +888,10 @@ namespace PelbeTec
             // Consumes the one byte that follows the data block so that the next command does not
             // read it.
             reader.ReadByte();
-            statusWeight = floatToString(weigth, (UInt32)decimalPointWeight);
+            statusWeight = floatToString(weight, (UInt32)decimalPointWeight);
             statusPrice = floatToString(price, (UInt32)decimalPointPrice);
             statusWeightTare = floatToString(tare, (UInt32)decimalPointWeight);
-            statusStable = (stable == 1 ? true : false);
+            statusStable = stable == 1;
             statusDept = (UInt32)dept;
             statusPlu = (UInt32)plu;
         }
@@ -926,7 +925,7 @@ namespace PelbeTec
         {
             if (decimalPoint == 0)
                 return value.ToString();
-            decimal c = (decimal)value;
+            decimal c = value;
             c = c / (decimal)Math.Pow(10.0, decimalPoint);
             string str = c.ToString();
             return str;
