@@ -443,10 +443,10 @@ namespace PelbeTec
 			dataBuf = Encoding.GetEncoding("ISO-8859-5").GetBytes(container.CompileResult());
 			
 			//Объединяем данные из ранее объявленнного MemoryStream, в массив типа byte[]
-			using (MemoryStream compilete = new MemoryStream())
+			using (MemoryStream frame = new MemoryStream())
 			{
 				//Передача наших данных
-				bw = new BinaryWriter(compilete);
+				bw = new BinaryWriter(frame);
 
 
 				// Two 8-byte headers of 16, command, 0, 0 and a big-endian length. Command 1 is a
@@ -468,7 +468,7 @@ namespace PelbeTec
 				bw.Flush();
 
 				//На выходе получаем готовый для печати массив 8ми битных данных
-				resultMessage = compilete.ToArray();
+				resultMessage = frame.ToArray();
 			}
 
 			// В поток записываются данные. Чтобы получится отрпавка на принтер
@@ -498,9 +498,9 @@ namespace PelbeTec
 			container.AddField(1, iMsgNumber);
 			container.AddField(2, stText);
 			dataBuf = Encoding.GetEncoding("ISO-8859-5").GetBytes(container.CompileResult());
-			using (MemoryStream compilete = new MemoryStream())
+			using (MemoryStream frame = new MemoryStream())
 			{
-				bw = new BinaryWriter(compilete);
+				bw = new BinaryWriter(frame);
 
 				//Отправляем сообшение
 				bw.Write((byte)16);
@@ -519,7 +519,7 @@ namespace PelbeTec
 				bw.Flush();
 
 				//Выходные данные
-				resultMessage = compilete.ToArray();
+				resultMessage = frame.ToArray();
 			}
 			
 			// В поток записываются данные. Чтобы получится отрпавка на принтер
@@ -546,7 +546,7 @@ namespace PelbeTec
 			// The byte arithmetic wraps, so a length byte below 10 gives a skip of 246 or more
 			// bytes.
 			len -= 10;
-			br.ReadBytes((int)len);
+			br.ReadBytes(len);
 
 			byte valueHi = br.ReadByte();
 			byte valueLo = br.ReadByte();
@@ -674,7 +674,7 @@ namespace PelbeTec
 			new FontIShida(60,30, '\xF1')
 			};
 			//Номер трансформации строки
-			char iSimbol = '\x0D';
+			char cLineStart = '\x0D';
 
 			//Идентификатор расстояния до каретки = 0
 			int iIndex = 0;
@@ -685,8 +685,6 @@ namespace PelbeTec
 			//Количество символов в строке, возможно, зачем-то будет остаток
 			int iCharCounter = 0;
 
-			//Под этой переменной будет проебег по строке и будет проводиться обрезка каждой
-			int i;
 			string stBuff = "";
 			string stBufferInIndex = "";
 			string stNormalResult = "";
@@ -714,7 +712,7 @@ namespace PelbeTec
 			if (blLineFeed)
 			{
 				//Переводим в HEX и добавляем в строку
-				stNormalResult += CharToHexForIShida((byte)iSimbol);
+				stNormalResult += CharToHexForIShida((byte)cLineStart);
 				stNormalResult += CharToHexForIShida((byte)cNumberFont);
 			}
 
@@ -770,7 +768,7 @@ namespace PelbeTec
 							else
 								iIndex = iCharCounter;
 
-						stNormalResult += CharToHexForIShida((byte)iSimbol);
+						stNormalResult += CharToHexForIShida((byte)cLineStart);
 						stNormalResult += CharToHexForIShida((byte)cNumberFont);
 						iRowsCounter++;
 						stBuff = stInData.Substring(0, iIndex).Trim();
@@ -828,7 +826,7 @@ namespace PelbeTec
 					}
 					else
 					{
-						stNormalResult += CharToHexForIShida((byte)iSimbol);
+						stNormalResult += CharToHexForIShida((byte)cLineStart);
 						stNormalResult += CharToHexForIShida((byte)cNumberFont);
 						iRowsCounter++;
 						if (blCenter)
@@ -860,7 +858,7 @@ namespace PelbeTec
 			// padding.
 			int i = 0;
 			string stReturnValue = "";
-			i = (int)((iRightBorder - stBuff.Length) / 2);
+			i = (iRightBorder - stBuff.Length) / 2;
 			for (int j = 0; j < i; j++)
 				stReturnValue += ' ';
 
