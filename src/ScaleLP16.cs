@@ -259,7 +259,6 @@ namespace PelbeTec
         Boolean GetAnswerBytes(out Byte[] bAnswerBuff)
         {
             DateTime tstart = DateTime.MinValue;
-            DateTime tlast = DateTime.MinValue;
             Byte[] cr = new Byte[128];
             Byte[] ret = null;
             int iReadBytes = 0;
@@ -286,7 +285,6 @@ namespace PelbeTec
 
                     if (iReadBytes > 0)
                     {
-                        tlast = DateTime.Now;
                         fgReciveSuccess = true;
                         break;
                     }
@@ -566,7 +564,7 @@ namespace PelbeTec
             // Frame: 0x8B, a 4-byte little-endian PLU number, then the key number truncated to one
             // byte. SpeedkeyNumber and SpeedkeyType are not sent.
             bw.Write((byte)0x8B);   // Keyboard control (Set Key pluNumber)
-            bw.Write((UInt32)pluNumber);
+            bw.Write(pluNumber);
             bw.Write((byte)keyNumber);
             bw.Flush();
 
@@ -663,7 +661,7 @@ namespace PelbeTec
             UInt32 reserve = br.ReadUInt32();
             UInt32 plu = br.ReadUInt32();
 
-            decimal dWeight = (decimal)currentWeight;
+            decimal dWeight = currentWeight;
             // The raw weight is scaled to kilograms with bit 0x80 as the sign. For example a raw
             // value of 1250 with 0x80 set becomes -1.25.
             dWeight /= new decimal(1000);
@@ -676,7 +674,7 @@ namespace PelbeTec
 
             // The price is derived from the same raw weight divided by 100, so raw 1250 gives
             // 12.50. The tare and reserve fields read above are not used.
-            decimal dPrice = (decimal)currentWeight;
+            decimal dPrice = currentWeight;
             dPrice /= new decimal(100);
             statusPrice = dPrice.ToString();
 
@@ -735,7 +733,7 @@ namespace PelbeTec
                 if (printLife) pbits = (byte)(pbits | 0x20);
                 if (printLabelNumber) pbits = (byte)(pbits | 0x40);
                 if (printTimePack) pbits = (byte)(pbits | 0x80);
-                bw.Write((byte)(pbits));
+                bw.Write(pbits);
                 bw.Write((Int16)(weightAutoPrint));
                 bw.Flush();
 
@@ -800,16 +798,15 @@ namespace PelbeTec
                 throw CreateException("LP16", "Send adr ok, read settings ok, recv 2 bytes ok, recv result not 0xAA. cr[0] = " + rcvBuff[0] + "cr[1] = " + rcvBuff[1]);
             }
 
-            BinaryReader br = null;
-            br = new BinaryReader(stream);
+            BinaryReader br = new BinaryReader(stream);
 
             // The department comes back as three digit bytes in hundreds, tens, units order,
             // matching what SetSettings writes. C# evaluates the ReadByte calls left to right, so
             // the digits are taken in stream order.
             dept = (UInt32)(br.ReadByte() * 100 + br.ReadByte() * 10 + br.ReadByte());
-            label = (byte)br.ReadByte();      // Byte4 – переменный (ХХ) – код номера этикетки на запрос (См. таблицу30);
-            barcode = (byte)br.ReadByte();      // 5 – переменный (YY) – код номера штрих-кода на запрос, Table 29: 1, 2, 40, 42, 13, 72;
-            adjust = (byte)br.ReadByte();      // Byte6 – переменный (CC) – процент поправки (0% – 99%);
+            label = br.ReadByte();      // Byte4 – переменный (ХХ) – код номера этикетки на запрос (См. таблицу30);
+            barcode = br.ReadByte();      // 5 – переменный (YY) – код номера штрих-кода на запрос, Table 29: 1, 2, 40, 42, 13, 72;
+            adjust = br.ReadByte();      // Byte6 – переменный (CC) – процент поправки (0% – 99%);
 
             var par = br.ReadByte();                                                // Byte7 – переменный(КК)
             priceEdit = false;
