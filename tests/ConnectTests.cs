@@ -111,10 +111,10 @@ namespace PelbeTec.Tests
             Scale scale = new Scale();
             PropertyInfo[] fields = typeof(IScale).GetProperties().Where(p => p.Name.StartsWith("plu")).ToArray();
             foreach (PropertyInfo field in fields)
-                field.SetValue(scale, field.PropertyType == typeof(string) ? (object)"x" : (object)7u);
+                field.SetValue(scale, field.PropertyType == typeof(string) ? "x" : (object)7u);
             scale.InitData();
             foreach (PropertyInfo field in fields)
-                Assert.Equal(field.PropertyType == typeof(string) ? (object)"" : (object)0u, field.GetValue(scale));
+                Assert.Equal(field.PropertyType == typeof(string) ? "" : (object)0u, field.GetValue(scale));
         }
 
         [Fact]

@@ -409,7 +409,7 @@ namespace PelbeTec.Stubs
             if (line == "I60A60")
             {
                 // Weight in grams (3 decimals), price to pay in cents (2 decimals).
-                long total = (long)lastPrice * weight / 1000;
+                long total = lastPrice * weight / 1000;
                 string data = "W=" + weight + ".P=" + total + ".T0=" + lastTare + ".S=1.D=" + lastDept
                               + ".N=" + lastPlu + ".w=3.p=2.";
                 Print("I60A60 STATUS " + data);
@@ -618,7 +618,7 @@ namespace PelbeTec.Stubs
                         bw.Write(lastTare);
                         bw.Write((UInt32)weight);
                         bw.Write(lastPrice);
-                        bw.Write((UInt32)((long)lastPrice * weight / 1000));
+                        bw.Write((UInt32)(lastPrice * weight / 1000));
                         bw.Write(lastPlu);
                         bw.Write((UInt16)lastDept);
                         bw.Flush();
